@@ -75,4 +75,42 @@ namespace PISDK {
         [return: MarshalAs(UnmanagedType.Interface)]
         PIValue ArcValue([In, MarshalAs(UnmanagedType.Struct)] object TimeStamp, [In] RetrievalTypeConstants Mode, [In, MarshalAs(UnmanagedType.Interface)] PISDKCommon.PIAsynchStatus asynchStatus=null);
     }
+
+    [ComImport, Guid("1CB86961-CE23-11D2-BF1D-0060B0290178")]
+    public interface PIData : _PIData {
+    }
+
+    [ComImport, Guid("E4314513-E460-4FAB-BC05-00F89C0E5E3F")]
+    public interface PISDK {
+        [DispId(1)]
+        Servers Servers { [MethodImpl(MethodImplOptions.InternalCall), DispId(1)] [return: MarshalAs(UnmanagedType.Interface)] get; }
+    }
+
+    [ComImport, DefaultMember("Value"), Guid("8AAF983C-13E5-4081-A9ED-E57145F5993A")]
+    public interface PIValue {
+        [DispId(0)]
+        object Value { [MethodImpl(MethodImplOptions.InternalCall), DispId(0)] [return: MarshalAs(UnmanagedType.Struct)] get; }
+        [DispId(1)]
+        PITimeServer.PITime TimeStamp { [MethodImpl(MethodImplOptions.InternalCall), DispId(1)] [return: MarshalAs(UnmanagedType.Interface)] get; }
+    }
+}
+
+namespace PITimeServer {
+    using System;
+    using System.Runtime.CompilerServices;
+    using System.Runtime.InteropServices;
+
+    [ComImport, Guid("2D9A26D3-55F4-40F7-9D91-23F99D0384B1")]
+    public interface PITime {
+        [DispId(1)]
+        DateTime LocalDate { [MethodImpl(MethodImplOptions.InternalCall), DispId(1)] get; }
+    }
+}
+
+namespace PISDKCommon {
+    using System.Runtime.InteropServices;
+
+    [ComImport, Guid("DB4560ED-C2BB-4E21-96DD-754199C1D52A")]
+    public interface PIAsynchStatus {
+    }
 }
