@@ -48,7 +48,7 @@ namespace PI_BridgeLink
                 return;
             }
 
-            PISDK.PISDK sdk = (PISDK.PISDK)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("3BCB2DC2-5F66-11D1-BD64-0060B0290178")));
+            PISDK.PISDK sdk = (PISDK.PISDK)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("3BCB2DC2-5F66-11D1-BD64-0060B0290178")) ?? Type.GetType("PISDKStub.Sdk, PISDKStub"));
             List<TagResult> resultados = new List<TagResult>();
 
             PISDK.Server server = sdk.Servers["piserver.example"];
