@@ -26,6 +26,8 @@ namespace PI_BridgeLink
             try
             {
                 intervalo = ParseIntervalo(intervaloStr);
+                if (intervalo <= TimeSpan.Zero)
+                    return;
             }
             catch
             {
@@ -62,8 +64,7 @@ namespace PI_BridgeLink
                 var point = server.PIPoints[t.tag];
 
                 // The end date is inclusive: inicio 08:00, fim 09:00, step 15m gives five requests
-                // (08:00, 08:15, 08:30, 08:45, 09:00). A zero step such as "0m" never advances and
-                // loops forever.
+                // (08:00, 08:15, 08:30, 08:45, 09:00).
                 while (tempoEscolhido <= fim)
                 {
                     string tempoFormatado = tempoEscolhido.ToString("yyyy-MM-dd HH:mm:ss");
@@ -110,7 +111,7 @@ namespace PI_BridgeLink
         {
             // Only a single suffix is read: "15m" is 15 minutes, "2h" two hours, "30s" thirty
             // seconds. A bad number throws FormatException and an unknown suffix throws
-            // ArgumentException; Main treats both as a silent exit.
+            // ArgumentException; Main treats both, and a zero or negative step, as a silent exit.
             if (intervalo.EndsWith("m"))
                 return TimeSpan.FromMinutes(int.Parse(intervalo.TrimEnd('m')));
             else if (intervalo.EndsWith("h"))

@@ -73,6 +73,7 @@ namespace PI_BridgeLink.Tests
 
             Executar("ontem", "2024-01-01 09:00", "15m");
             Executar("2024-01-01 08:00", "2024-01-01 09:00", "15x");
+            Executar("2024-01-01 08:00", "2024-01-01 09:00", "0m");
 
             Assert.False(File.Exists("resultados.json"));
         }
