@@ -181,9 +181,9 @@ namespace PI_BridgeLink
                     writer.Write("  {");
                     writer.Write($"\"tag\": \"{r.tag}\", ");
                     writer.Write($"\"timestamp\": \"{r.timestamp}\", ");
-                    // The number is written with the current culture, so a comma decimal separator
-                    // yields invalid JSON; tag text is not escaped either.
-                    writer.Write($"\"value\": {r.value}");
+                    // The number is written in the invariant culture, so the decimal separator is
+                    // always a point; tag text is not escaped.
+                    writer.Write($"\"value\": {r.value.ToString(System.Globalization.CultureInfo.InvariantCulture)}");
                     writer.Write("}");
 
                     if (i < resultados.Count - 1)

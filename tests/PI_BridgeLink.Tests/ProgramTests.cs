@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -47,8 +48,17 @@ namespace PI_BridgeLink.Tests
         public void ExportaLeiturasInterpoladasDasTagsHabilitadas()
         {
             EscribirTags("\"true\"", "\"TRUE\"");
-
-            Executar("2024-01-01 08:00", "2024-01-01 09:00", "15m");
+            var cultura = CultureInfo.CurrentCulture;
+            // Numa cultura de vírgula decimal, 12.5 ainda deve sair como 12.5.
+            CultureInfo.CurrentCulture = new CultureInfo("pt-BR");
+            try
+            {
+                Executar("2024-01-01 08:00", "2024-01-01 09:00", "15m");
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = cultura;
+            }
 
             var leituras = JsonDocument.Parse(File.ReadAllText("resultados.json")).RootElement.EnumerateArray()
                 .Select(r => (r.GetProperty("tag").GetString(), r.GetProperty("timestamp").GetString(), r.GetProperty("value").GetDouble()));
