@@ -137,7 +137,7 @@ namespace PI_BridgeLink
                 TagLimit tag = new TagLimit();
 
                 // Busca campos dentro do bloco
-                System.Text.RegularExpressions.Regex fieldRegex = new System.Text.RegularExpressions.Regex(@"""(.*?)""\s*:\s*("".*?""|\d+(\.\d+)?)");
+                System.Text.RegularExpressions.Regex fieldRegex = new System.Text.RegularExpressions.Regex(@"""(.*?)""\s*:\s*("".*?""|\d+(\.\d+)?|true|false)");
                 var fields = fieldRegex.Matches(content);
 
                 foreach (System.Text.RegularExpressions.Match field in fields)

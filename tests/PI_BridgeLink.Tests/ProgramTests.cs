@@ -47,7 +47,7 @@ namespace PI_BridgeLink.Tests
         [Fact]
         public void ExportaLeiturasInterpoladasDasTagsHabilitadas()
         {
-            EscribirTags("\"true\"", "\"TRUE\"");
+            EscribirTags("true", "\"TRUE\"");
             var cultura = CultureInfo.CurrentCulture;
             // Numa cultura de vírgula decimal, 12.5 ainda deve sair como 12.5.
             CultureInfo.CurrentCulture = new CultureInfo("pt-BR");
