@@ -61,7 +61,17 @@ namespace PI_BridgeLink
                 // Each tag restarts the walk at inicio, so every tag is sampled at the same
                 // instants; dropping this reset would leave later tags with no samples.
                 tempoEscolhido = inicio;
-                var point = server.PIPoints[t.tag];
+                // A tag that the server does not know is skipped, so the other tags are still
+                // read and saved.
+                PISDK.PIPoint point;
+                try
+                {
+                    point = server.PIPoints[t.tag];
+                }
+                catch
+                {
+                    continue;
+                }
 
                 // The end date is inclusive: inicio 08:00, fim 09:00, step 15m gives five requests
                 // (08:00, 08:15, 08:30, 08:45, 09:00).

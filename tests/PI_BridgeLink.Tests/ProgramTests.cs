@@ -36,8 +36,9 @@ namespace PI_BridgeLink.Tests
             Directory.Delete(pasta, true);
         }
 
+        // XX-999 é um tag que o servidor não conhece.
         static void EscribirTags(string habilitadoTi, string habilitadoPt) => File.WriteAllText("tags.json",
-            $"[{{\"tag\": \"TI-101\", \"habilitado\": {habilitadoTi}}}, {{\"tag\": \"PT-202\", \"limiteInferior\": 0, \"habilitado\": {habilitadoPt}}}," +
+            $"[{{\"tag\": \"TI-101\", \"habilitado\": {habilitadoTi}}}, {{\"tag\": \"XX-999\", \"habilitado\": {habilitadoPt}}}, {{\"tag\": \"PT-202\", \"limiteInferior\": 0, \"habilitado\": {habilitadoPt}}}," +
             " {\"tag\": \"FI-303\", \"limiteSuperior\": 50.5, \"habilitado\": \"false\"}]");
 
         // O programa como ele é montado: seu ponto de entrada, com o substituto do PI SDK.
