@@ -77,7 +77,7 @@ namespace PI_BridgeLink
                 // (08:00, 08:15, 08:30, 08:45, 09:00).
                 while (tempoEscolhido <= fim)
                 {
-                    string tempoFormatado = tempoEscolhido.ToString("yyyy-MM-dd HH:mm:ss");
+                    string tempoFormatado = tempoEscolhido.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
 
                     try
                     {
@@ -97,7 +97,7 @@ namespace PI_BridgeLink
                                 resultados.Add(new TagResult
                                 {
                                     tag = t.tag,
-                                    timestamp = value.TimeStamp.LocalDate.ToString("yyyy-MM-dd HH:mm:ss"),
+                                    timestamp = value.TimeStamp.LocalDate.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture),
                                     value = val
                                 });
                             }

@@ -50,8 +50,8 @@ namespace PI_BridgeLink.Tests
         {
             EscribirTags("true", "\"TRUE\"");
             var cultura = CultureInfo.CurrentCulture;
-            // Numa cultura de vírgula decimal, 12.5 ainda deve sair como 12.5.
-            CultureInfo.CurrentCulture = new CultureInfo("pt-BR");
+            // Numa cultura de vírgula decimal e ponto entre as horas, 12.5 e 08:15:00 não mudam.
+            CultureInfo.CurrentCulture = new CultureInfo("da-DK");
             try
             {
                 Executar("2024-01-01 08:00", "2024-01-01 09:00", "15m");
