@@ -14,8 +14,7 @@ namespace PI_BridgeLink
                 return;
             }
 
-            if
-                (!DateTime.TryParse(args[1], out DateTime fim))
+            if (!DateTime.TryParse(args[1], out DateTime fim))
             {
                 return;
             }
