@@ -19,12 +19,11 @@ namespace PI_BridgeLink
                 return;
             }
 
-            string intervaloStr = args[2];
             TimeSpan intervalo;
 
             try
             {
-                intervalo = ParseIntervalo(intervaloStr);
+                intervalo = ParseIntervalo(args[2]);
                 if (intervalo <= TimeSpan.Zero)
                     return;
             }
